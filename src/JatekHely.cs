@@ -82,10 +82,10 @@ public static class JatekHely
             {
                 string konyvtar = Environment.GetFolderPath(n);
                 if (string.IsNullOrEmpty(konyvtar)) continue;
-                string kocsi = Path.Combine(konyvtar, AlapTelepito);
+                string jelolt = Path.Combine(konyvtar, AlapTelepito);
                 // Program Files is chosen only if the game is already there. A fresh install never
                 // goes there.
-                if (JatekVanBenne(kocsi)) return kocsi;
+                if (JatekVanBenne(jelolt)) return jelolt;
             }
             catch { }
         }

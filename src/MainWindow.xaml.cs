@@ -242,8 +242,8 @@ namespace SeltaNix
 
         void Animaciok()
         {
-            var le = new DoubleAnimation(14, 30, TimeSpan.FromSeconds(1.8)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase() };
-            LogoFeny.BeginAnimation(DropShadowEffect.BlurRadiusProperty, le);
+            var logoPulzus = new DoubleAnimation(14, 30, TimeSpan.FromSeconds(1.8)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase() };
+            LogoFeny.BeginAnimation(DropShadowEffect.BlurRadiusProperty, logoPulzus);
 
             var a1 = new DoubleAnimation(0.55, 1.0, TimeSpan.FromSeconds(2.4)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new SineEase() };
             UdvarArnyek.BeginAnimation(DropShadowEffect.OpacityProperty, a1);

@@ -104,9 +104,9 @@ namespace SeltaNix
                 string ut = Path.GetFullPath(dir);
                 // This is a case-insensitive prefix match against both Program Files folders, and
                 // empty folder paths are skipped.
-                foreach (var kul in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                                            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
-                    if (!string.IsNullOrEmpty(kul) && ut.StartsWith(kul, StringComparison.OrdinalIgnoreCase))
+                foreach (var mappa in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                                              Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
+                    if (!string.IsNullOrEmpty(mappa) && ut.StartsWith(mappa, StringComparison.OrdinalIgnoreCase))
                         return true;
             }
             catch { }
